@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using AudioStreamSupport;
 using NVorbis;
-using Platform;
 using TagLib;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
@@ -19,7 +18,7 @@ namespace AudioStreamIce
 
 		/// <summary>
 		/// Each pass of the outer loop opens a new reader on the same stream, so every track change
-		/// gets fresh tags, format and buffer.
+		/// gets fresh tags and format.
 		/// </summary>
 		protected override void DecodeLoop_T()
 		{
@@ -45,7 +44,8 @@ namespace AudioStreamIce
 					if (string.IsNullOrWhiteSpace(tag) == false) UpdateTag(tagID, tag);
 					tagID = "METADATA_BLOCK_PICTURE";
 					var tags = vorbisReader.Tags.GetTagMulti(tagID);
-					var pictureBlock = tags.Count > 0 ? Convert.FromBase64String(tags[0]) : null;
+					// NVorbis drops the trailing base64 padding, which is put back before decoding.
+					var pictureBlock = tags.Count > 0 ? Convert.FromBase64String(tags[0].PadRight((tags[0].Length + 3) / 4 * 4, '=')) : null;
 					// The bounds check runs first so no GetRange below can run past the end of the
 					// block.
 					if (pictureBlock != null && IsPictureBlockComplete(pictureBlock))
@@ -103,8 +103,12 @@ namespace AudioStreamIce
 					samplerate = vorbisReader.SampleRate;
 					bytes_per_sample = 2;
 					channels = vorbisReader.Channels;
-					outputPCM = new PCMBuffer(samplerate,bytes_per_sample*8,channels,15);
-					outputPCM.DiscardOnBufferOverflow = true;
+					// The buffer is kept across tracks, so a track change keeps the audio not yet played.
+					if (outputPCM == null)
+					{
+						outputPCM = new PCMBuffer(samplerate,bytes_per_sample*8,channels,15);
+						outputPCM.DiscardOnBufferOverflow = true;
+					}
 
 					vorbisReader.ClipSamples = false;
 					// Holds a fifth of a second of interleaved samples, for example 2 channels at
