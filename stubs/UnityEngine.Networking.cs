@@ -171,11 +171,14 @@ namespace UnityEngine.Networking
                     responseCode = (int)response.StatusCode;
                     if (responseCode >= 400)
                     {
-                        isHttpError = true;
                         error = string.Format("HTTP/1.1 {0} {1}", responseCode, response.ReasonPhrase);
+                        isHttpError = true;
                     }
-                    responseHeaders = response.Headers.Concat(response.Content.Headers)
-                        .ToDictionary(h => h.Key, h => string.Join(", ", h.Value), StringComparer.OrdinalIgnoreCase);
+                    // the headers' text form keeps each value as sent ("Server: Icecast 2.4.4")
+                    responseHeaders = (response.Headers.ToString() + response.Content.Headers)
+                        .Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
+                        .Select(line => line.Split(new[] { ": " }, 2, StringSplitOptions.None))
+                        .ToDictionary(h => h[0], h => h.Length > 1 ? h[1] : string.Empty, StringComparer.OrdinalIgnoreCase);
                     using (var body = await response.Content.ReadAsStreamAsync())
                         await Body(body, response.Content.Headers.ContentLength);
                 }
@@ -186,8 +189,8 @@ namespace UnityEngine.Networking
                     error = "Request aborted";
                 else
                 {
-                    isNetworkError = true;
                     error = e.GetBaseException().Message;
+                    isNetworkError = true;
                 }
             }
             finally

@@ -75,7 +75,7 @@ namespace UnityEngine
         public static void Frame()
         {
             double now = clock.Elapsed.TotalSeconds;
-            Time.deltaTime = (float)(now - lastFrame);
+            Time.deltaTime = (float)Math.Min(now - lastFrame, Time.maximumDeltaTime);
             Time.time = (float)now;
             lastFrame = now;
 
@@ -293,7 +293,9 @@ namespace UnityEngine
     #region Statics
     public static class Time
     {
+        /// <summary>Frame time, at most maximumDeltaTime as in Unity</summary>
         public static float deltaTime { get; internal set; }
+        public static float maximumDeltaTime = 1f / 3f;
         public static float time { get; internal set; }
     }
 
