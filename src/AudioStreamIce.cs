@@ -1125,15 +1125,8 @@ namespace AudioStreamIce
         public bool IsRunning => fsm != null ? fsm.CurrentState.ID != STATE.Stop : false;
         public bool IsPlayingOrPaused => fsm != null ? fsm.CurrentState.ID == STATE.Stream || fsm.CurrentState.ID == STATE.Pause : false;
         public bool IsPaused => fsm != null ? fsm.CurrentState.ID == STATE.Pause : false;
-        /// <summary>
-        /// TotalSeconds already includes the fractional part, so the milliseconds are counted
-        /// twice. Example: 1.5 s gives 1.5 + 0.5 = 2.0.
-        /// </summary>
-        public float BufferedTime => (decoder != null && decoder.outputPCM != null) ? (float)decoder.outputPCM.BufferedDuration.TotalSeconds + (float)decoder.outputPCM.BufferedDuration.Milliseconds/1000f : 0;
-        /// <summary>
-        /// Built the same way as BufferedTime, so it carries the same doubled millisecond part.
-        /// </summary>
-        public float BufferedTimeCap => (decoder != null && decoder.outputPCM != null) ? (float)decoder.outputPCM.BufferDuration.TotalSeconds + (float)decoder.outputPCM.BufferDuration.Milliseconds / 1000f : 0;
+        public float BufferedTime => (decoder != null && decoder.outputPCM != null) ? (float)decoder.outputPCM.BufferedDuration.TotalSeconds : 0;
+        public float BufferedTimeCap => (decoder != null && decoder.outputPCM != null) ? (float)decoder.outputPCM.BufferDuration.TotalSeconds : 0;
         public bool DecoderBusy => decoder != null ? !decoder.sleeping : false;
 
 

@@ -11,7 +11,7 @@ namespace AudioStreamIce.Tests
 {
     /// <summary>
     /// A small ICY server on 127.0.0.1 for the tests: /stream serves the MP3 fixture with metadata
-    /// blocks every metaint bytes, /redirect redirects to it, /logo.png is the cover, anything else is 404.
+    /// blocks every metaint bytes, /redirect redirects to it, /list.pls lists it, /logo.png is the cover, anything else is 404.
     /// </summary>
     sealed class IcyServer : IDisposable
     {
@@ -59,6 +59,8 @@ namespace AudioStreamIce.Tests
                     }
                     else if (path == "/redirect")
                         Write(net, "HTTP/1.0 302 Found\r\nLocation: /stream\r\n\r\n");
+                    else if (path == "/list.pls")
+                        Write(net, $"HTTP/1.0 200 OK\r\nContent-Type: audio/x-scpls\r\n\r\n[playlist]\nFile1={Url("/stream")}\nFile2=http://127.0.0.1/other\n");
                     else if (path == "/logo.png")
                     {
                         var png = File.ReadAllBytes(Harness.Data("cover.png"));
