@@ -100,7 +100,6 @@ namespace UnityEngine.Networking
 
         public string url { get; set; }
         public DownloadHandler downloadHandler { get; set; }
-        public CertificateHandler certificateHandler { get; set; }
         public bool disposeDownloadHandlerOnDispose { get; set; } = true;
         public long responseCode { get; private set; }
         public string error { get; private set; }

@@ -274,10 +274,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
-    {
-        public bool enabled = true;
-    }
+    public class Behaviour : Component { }
 
     public class MonoBehaviour : Behaviour
     {
@@ -356,7 +353,6 @@ namespace UnityEngine
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
         public AudioClip clip { get; set; }
-        public bool isPlaying => thread != null;
 
         /// <summary>
         /// WAV file the audio goes to, named by the host; null plays to nowhere.

@@ -30,21 +30,14 @@ namespace AudioStreamIce.Tests
             }
         }
 
-        static byte[] Metadata(string text)
-        {
-            var bytes = Encoding.GetEncoding("iso-8859-1").GetBytes(text);
-            int blocks = (bytes.Length + 15) / 16;
-            return new[] { (byte)blocks }.Concat(bytes).Concat(new byte[blocks * 16 - bytes.Length]).ToArray();
-        }
-
         [Fact]
         public void MetadataIsTakenOutOfTheAudio()
         {
             var audio = Enumerable.Range(0, 48).Select(i => (byte)i).ToArray();
             var stream = new byte[0]
-                .Concat(audio.Take(16)).Concat(Metadata("StreamTitle='Café Blue';StreamUrl='station.example';"))
+                .Concat(audio.Take(16)).Concat(IcyServer.Metadata("StreamTitle='Café Blue';StreamUrl='station.example';"))
                 .Concat(audio.Skip(16).Take(16)).Concat(new byte[] { 0 })
-                .Concat(audio.Skip(32)).Concat(Metadata("StreamUrl='http://127.0.0.1/logo.png';"))
+                .Concat(audio.Skip(32)).Concat(IcyServer.Metadata("StreamUrl='http://127.0.0.1/logo.png';"))
                 .ToArray();
             var decoderStream = new DecoderStream(LogLevel.Error);
             var handler = new Handler(decoderStream, 16);

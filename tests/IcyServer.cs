@@ -79,9 +79,10 @@ namespace AudioStreamIce.Tests
 
         static void Write(Stream net, string text) => net.Write(Encoding.ASCII.GetBytes(text));
 
-        static byte[] Metadata(string text)
+        /// <summary>An ICY metadata block: its length in 16-byte units, then the Latin-1 text, zero-padded.</summary>
+        public static byte[] Metadata(string text)
         {
-            var bytes = Encoding.UTF8.GetBytes(text);
+            var bytes = Encoding.GetEncoding("iso-8859-1").GetBytes(text);
             int blocks = (bytes.Length + 15) / 16;
             return new[] { (byte)blocks }.Concat(bytes).Concat(new byte[blocks * 16 - bytes.Length]).ToArray();
         }
