@@ -764,11 +764,11 @@ namespace AudioStreamIce
                 string line = reader.ReadLine();
                 while (line != null)
                 {
-                    // Lines of 4 characters or fewer are skipped, so the Substring(0, 4) below
-                    // always has enough characters.
-                    if (line.Length > 4)
+                    // Lines of 4 characters or fewer once trimmed are skipped, so the Substring(0, 4)
+                    // below always has enough characters.
+                    if (line.Trim().Length > 4)
                     {
-                        // The Trim is applied only for this test. The '=' position below comes
+                        // The Trim is applied only for these tests. The '=' position below comes
                         // from the untrimmed line.
                         if ("FILE" == line.Trim().Substring(0, 4).ToUpperInvariant())
                         {

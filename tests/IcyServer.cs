@@ -60,7 +60,7 @@ namespace AudioStreamIce.Tests
                     else if (path == "/redirect")
                         Write(net, "HTTP/1.0 302 Found\r\nLocation: /stream\r\n\r\n");
                     else if (path == "/list.pls")
-                        Write(net, $"HTTP/1.0 200 OK\r\nContent-Type: audio/x-scpls\r\n\r\n[playlist]\nFile1={Url("/stream")}\nFile2=http://127.0.0.1/other\n");
+                        Write(net, $"HTTP/1.0 200 OK\r\nContent-Type: audio/x-scpls\r\n\r\n[playlist]\n      \nFile1={Url("/stream")}\nFile2=http://127.0.0.1/other\n");
                     else if (path == "/logo.png")
                     {
                         var png = File.ReadAllBytes(Harness.Data("cover.png"));
