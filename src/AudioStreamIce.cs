@@ -1010,8 +1010,9 @@ namespace AudioStreamIce
                             Texture2D texture = tagVEnum.Current.Value as Texture2D;
                             if (texture != null)
                             {
-                                var imgT = SaveTextureToImage(texture);
-                                Platform.SetTrackImage(imgT);   // try to load image from cache - pictures are frequently the same
+                                // saved over the last one, as a later track can bring new artwork under the same file name
+                                var imgT = SaveTextureToImage(texture, true);
+                                Platform.SetTrackImage(imgT);
                             }
                         }
                         // Other tags
@@ -1186,8 +1187,9 @@ namespace AudioStreamIce
         void OnDestroy()
         {
             // If Start never ran, fsm is null here, because the state machine is only built in
-            // Start.
-            Stop(STOP_REASON.USER);
+            // Start, and there is nothing to stop.
+            if (fsm != null)
+                Stop(STOP_REASON.USER);
         }
         #endregion
         #region Data, PCM reader (called from Unity Sound subsystem (some OS thread), so beware

@@ -8,10 +8,20 @@ using AudioStreamSupport;
 
 namespace AudioStreamIce
 {
+    /// <summary>
+    /// Accepts a server certificate only when its chain builds to a trusted root; revocation is not checked
+    /// </summary>
     internal class NoCheckPolicyCertificateHandler : CertificateHandler
     {
         protected override bool ValidateCertificate(byte[] certificateData)
-        { return true; }
+        {
+            using (var certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(certificateData))
+            using (var chain = new System.Security.Cryptography.X509Certificates.X509Chain())
+            {
+                chain.ChainPolicy.RevocationMode = System.Security.Cryptography.X509Certificates.X509RevocationMode.NoCheck;
+                return chain.Build(certificate);
+            }
+        }
     }
 
     public class ByteStreamDownloadHandler : DownloadHandlerScript
@@ -48,6 +58,10 @@ namespace AudioStreamIce
         /// Icecast - content of the metadata block
         /// </summary>
         private string icy_metadata = string.Empty;
+        /// <summary>
+        /// Icecast - bytes of the metadata block, decoded once it is complete, as a character can span two chunks
+        /// </summary>
+        private readonly List<byte> icy_metadata_bytes = new List<byte>();
 
         /// <summary>
         /// Callback for tag updates
@@ -183,16 +197,17 @@ namespace AudioStreamIce
                         byte[] metabyte = _metadata.ToArray();
                         // clean it up
                         bytes.RemoveRange(0, count);
-                        string _ansiOut = "";
-                        Encoding guessedEncoding = metabyte.GuessEncoding(ref _ansiOut);
-                        Log.LOG(LogLevel.INFO, logLevel, "DownloadHandler", "Guessed encoding: {0}, result: {1}", guessedEncoding, _ansiOut);
-                        icy_metadata += _ansiOut;
+                        icy_metadata_bytes.AddRange(metabyte);
 
                         // process metadata
                         icy_metadata_remainingBytes -= count;
                         downloadedMetadata += count;
                         if (icy_metadata_remainingBytes < 1)
                         {
+                            string _ansiOut = "";
+                            Encoding guessedEncoding = icy_metadata_bytes.ToArray().GuessEncoding(ref _ansiOut);
+                            Log.LOG(LogLevel.INFO, logLevel, "DownloadHandler", "Guessed encoding: {0}, result: {1}", guessedEncoding, _ansiOut);
+                            icy_metadata += _ansiOut;
 
                             Log.LOG(LogLevel.INFO, logLevel, "DownloadHandler", "Icy-metadata: {0}", icy_metadata);
 
@@ -200,7 +215,7 @@ namespace AudioStreamIce
                             string[] rows = icy_metadata.Split(';');
                             if (rows.Length > 0)
                             {
-                                foreach (var split in rows.Select(s => s.Split('=')))
+                                foreach (var split in rows.Select(s => s.Split(new char[] { '=' }, 2)))
                                 {
                                     if (split.Length == 2)
                                     {
@@ -223,6 +238,7 @@ namespace AudioStreamIce
                             }
                             // prepare for another round
                             icy_metadata = string.Empty;
+                            icy_metadata_bytes.Clear();
                             audiodata_remainingBytes = icy_metaint;
                             icy_state = ICY_STATE.AUDIO;
                         }

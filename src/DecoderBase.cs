@@ -73,8 +73,8 @@ namespace AudioStreamIce
         {
             lock (tags)
             {
-                // better just avoid updating tag with empty values
-                if (string.IsNullOrWhiteSpace(tagName) && (tagValue == null || string.IsNullOrWhiteSpace(tagValue.ToString())))
+                // better just avoid updating tag with empty names or values
+                if (string.IsNullOrWhiteSpace(tagName) || (tagValue == null || string.IsNullOrWhiteSpace(tagValue.ToString())))
                     return;
 
                 tags[tagName] = tagValue;
@@ -108,9 +108,10 @@ namespace AudioStreamIce
 
         public void Start_MT()
         {
+            // set before the thread starts, so a Stop() that comes first is kept
+            decodingRunning = true;
             ThreadStart threadStart = delegate ()
             {
-                decodingRunning = true;
                 try
                 {
                     DecodeLoop_T();

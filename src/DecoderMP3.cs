@@ -50,7 +50,12 @@ namespace AudioStreamIce
                     if (tlf != null)
                     {
                         string key = "ARTIST";
-                        if (tlf.Tag.AlbumArtists.Length > 0 && !string.IsNullOrWhiteSpace(tlf.Tag.AlbumArtists[0]))
+                        // the performer, else the album artist
+                        if (tlf.Tag.Performers.Length > 0 && !string.IsNullOrWhiteSpace(tlf.Tag.Performers[0]))
+                        {
+                            UpdateTag(key, tlf.Tag.Performers[0]);
+                        }
+                        else if (tlf.Tag.AlbumArtists.Length > 0 && !string.IsNullOrWhiteSpace(tlf.Tag.AlbumArtists[0]))
                         {
                             UpdateTag(key, tlf.Tag.AlbumArtists[0]);
                         }
@@ -117,7 +122,7 @@ namespace AudioStreamIce
                 }
 
                 Log.LOG(LogLevel.INFO, logLevel, "DecoderMP3", "MP3 frame: {0}, Running: {1}, samples: {2}", offset, decodingRunning, outputPCM.AddedSamples);
-                if (outputPCM.AddedSamples < ushort.MaxValue * 4)
+                if (decodingRunning && outputPCM.AddedSamples < ushort.MaxValue * 4)
                     throw new Exception("Unrecognised format");
 
             }

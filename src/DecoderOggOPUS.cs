@@ -77,7 +77,7 @@ namespace AudioStreamIce
             string LastError = ogg_read_stream.LastError;
             ogg_read_stream = null;
             if (!string.IsNullOrWhiteSpace(LastError)) throw new System.Exception(LastError);
-            if (outputPCM.AddedSamples < 4096)
+            if (decodingRunning && outputPCM.AddedSamples < 4096)
                 throw new System.Exception("Unrecognised format");
 
         }

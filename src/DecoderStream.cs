@@ -83,7 +83,6 @@ namespace AudioStreamIce
                     int _offset = readPosition;
                     _buffer.RemoveRange(0, _offset);
                     readPosition -= _offset;
-                    nvorbisOffset = System.Math.Max(nvorbisOffset - _offset, 0);
                     removed += _offset;
                 }
             }
@@ -170,24 +169,29 @@ namespace AudioStreamIce
             if (sameReadsCount > 1000)
                 return 0;
 
-            // check if the expected remaining bytes check out
             int remainingByteCount = count;
-            if (this.readPosition + count - _buffer.Count > 0)
-            {
-                remainingByteCount = System.Math.Max(_buffer.Count - this.readPosition, 0);
-                Log.LOG(LogLevel.DEBUG, logLevel, "DecoderStream", "R @ {0} from {1}|{2}, count {3}|{4} (download complete {5})",
-                    Position, this.readPosition + count, _buffer.Count, count, remainingByteCount, downloadHandler.downloadComplete);
-            }
-
+            // Write trims the buffer and moves readPosition under this lock
             lock (_buffer)
             {
+                // check if the expected remaining bytes check out
+                if (this.readPosition + count - _buffer.Count > 0)
+                {
+                    remainingByteCount = System.Math.Max(_buffer.Count - this.readPosition, 0);
+                    Log.LOG(LogLevel.DEBUG, logLevel, "DecoderStream", "R @ {0} from {1}|{2}, count {3}|{4} (download complete {5})",
+                        Position, this.readPosition + count, _buffer.Count, count, remainingByteCount, downloadHandler.downloadComplete);
+                }
+
                 byte[] buff = _buffer.ToArray();
 
                 // copy the buffer
                 System.Array.Copy(buff, readPosition, buffer, offset, remainingByteCount);
+
+                readPosition += remainingByteCount;
             }
 
-            readPosition += remainingByteCount;
+            // only reads that bring nothing count as zero reads
+            if (remainingByteCount > 0)
+                sameReadsCount = 0;
 
             // return number of bytes read
             return remainingByteCount;

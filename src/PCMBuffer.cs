@@ -10,9 +10,15 @@ namespace AudioStreamIce
         /// </summary>
         public readonly int AverageBytesPerSecond;
 
+        /// <summary>
+        /// Bytes of one sample of one channel, as the queue holds samples
+        /// </summary>
+        private readonly int bytesPerSample;
+
         public PCMBuffer(int samplerate, int bits, int channels, int seconds)
         {
             int num = channels * (bits / 8);
+            bytesPerSample = bits / 8;
             AverageBytesPerSecond = samplerate * num;
             BufferBytes = AverageBytesPerSecond * seconds;
         }
@@ -26,7 +32,7 @@ namespace AudioStreamIce
 
         public int BufferBytes { get; set; }
 
-        public int BufferedBytes { get { return bufferQ.Count; } }
+        public int BufferedBytes { get { return bufferQ.Count * bytesPerSample; } }
 
         public TimeSpan BufferDuration { get { return TimeSpan.FromMilliseconds((double)BufferBytes / (double)AverageBytesPerSecond * 1000.0); } }
 

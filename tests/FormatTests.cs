@@ -46,6 +46,15 @@ namespace AudioStreamIce.Tests
             Assert.Equal("stopped AUDIO_COMPLETE", h.RunToStop());
             Assert.Equal("Second", h.tags["TITLE"]);
             Assert.InRange(h.AudibleSeconds(), 2.8, 3.3);
+
+            // a track's position holds when the read part of the buffer is cut off
+            var stream = new DecoderStream(AudioStreamSupport.LogLevel.Error);
+            stream.Write(new byte[100], 0, 100);
+            stream.Read(new byte[50], 0, 50);
+            stream.VorbisNewTrack();
+            stream.Read(new byte[10], 0, 10);
+            stream.Write(new byte[stream.decoderStreamBufferCutoff], 0, stream.decoderStreamBufferCutoff);
+            Assert.Equal(10, stream.Position);
         }
 
         [Fact]

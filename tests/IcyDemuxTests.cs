@@ -53,7 +53,7 @@ namespace AudioStreamIce.Tests
         [Fact]
         public void WithoutMetaintAllBytesAreAudio()
         {
-            var audio = Encoding.ASCII.GetBytes("StreamTitle='no';" + new string('x', 100));
+            var audio = Encoding.ASCII.GetBytes("StreamTitle='no';" + new string('x', 2000));
             var decoderStream = new DecoderStream(LogLevel.Error);
             var handler = new Handler(decoderStream, -1);
 
@@ -61,6 +61,8 @@ namespace AudioStreamIce.Tests
 
             Assert.Equal(audio, decoderStream.Mp3TagsBuffer());
             Assert.Empty(handler.tags);
+            // byte by byte reads are all the same read, and each brings its byte
+            Assert.Equal(audio, audio.Select(_ => (byte)decoderStream.ReadByte()));
         }
     }
 }

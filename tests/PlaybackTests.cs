@@ -133,6 +133,11 @@ namespace AudioStreamIce.Tests
             Assert.True(before > 0.1);
             Assert.InRange(buffered, Math.Min(before, after) - 0.03, Math.Max(before, after) + 0.03);
             Assert.Equal(decoder.outputPCM.BufferDuration.TotalSeconds, h.ice.BufferedTimeCap, 3);
+
+            // a second of 16-bit stereo samples is a second buffered
+            var pcm = new PCMBuffer(1000, 16, 2, 15);
+            pcm.AddSamples(new float[2000]);
+            Assert.Equal(1, pcm.BufferedDuration.TotalSeconds, 3);
         }
     }
 }
