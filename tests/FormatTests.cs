@@ -50,9 +50,9 @@ namespace AudioStreamIce.Tests
             // a track's position holds when the read part of the buffer is cut off
             var stream = new DecoderStream(AudioStreamSupport.LogLevel.Error);
             stream.Write(new byte[100], 0, 100);
-            stream.Read(new byte[50], 0, 50);
+            Assert.Equal(50, stream.Read(new byte[50], 0, 50));
             stream.VorbisNewTrack();
-            stream.Read(new byte[10], 0, 10);
+            Assert.Equal(10, stream.Read(new byte[10], 0, 10));
             stream.Write(new byte[stream.decoderStreamBufferCutoff], 0, stream.decoderStreamBufferCutoff);
             Assert.Equal(10, stream.Position);
         }
