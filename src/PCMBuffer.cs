@@ -17,9 +17,9 @@ namespace AudioStreamIce
 
         public PCMBuffer(int samplerate, int bits, int channels, int seconds)
         {
-            int num = channels * (bits / 8);
+            int blockAlign = channels * (bits / 8);
             bytesPerSample = bits / 8;
-            AverageBytesPerSecond = samplerate * num;
+            AverageBytesPerSecond = samplerate * blockAlign;
             BufferBytes = AverageBytesPerSecond * seconds;
         }
 
@@ -34,9 +34,9 @@ namespace AudioStreamIce
 
         public int BufferedBytes { get { return bufferQ.Count * bytesPerSample; } }
 
-        public TimeSpan BufferDuration { get { return TimeSpan.FromMilliseconds((double)BufferBytes / (double)AverageBytesPerSecond * 1000.0); } }
+        public TimeSpan BufferDuration { get { return TimeSpan.FromMilliseconds((double)BufferBytes / AverageBytesPerSecond * 1000.0); } }
 
-        public TimeSpan BufferedDuration { get { return TimeSpan.FromMilliseconds((double)BufferedBytes / (double)AverageBytesPerSecond * 1000.0); } }
+        public TimeSpan BufferedDuration { get { return TimeSpan.FromMilliseconds((double)BufferedBytes / AverageBytesPerSecond * 1000.0); } }
 
         public bool DiscardOnBufferOverflow { get; set; }
 
@@ -57,8 +57,7 @@ namespace AudioStreamIce
 
         public int ReadSamples(float[] buffer)
         {
-            var _buffer = bufferQ.Read(buffer);
-            return _buffer;
+            return bufferQ.Read(buffer);
         }
 
         public void ClearBuffer()
