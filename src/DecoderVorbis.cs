@@ -23,7 +23,7 @@ namespace AudioStreamIce
 		protected override void DecodeLoop_T()
 		{
 			bool isAtEndOfStream = false;
-			while (decodingRunning == true)
+			while (decodingRunning)
 			{
 				try
 				{
@@ -43,59 +43,59 @@ namespace AudioStreamIce
 					tag = vorbisReader.Tags.GetTagSingle(tagID);
 					if (string.IsNullOrWhiteSpace(tag) == false) UpdateTag(tagID, tag);
 					tagID = "METADATA_BLOCK_PICTURE";
-					var tags = vorbisReader.Tags.GetTagMulti(tagID);
+					var pictures = vorbisReader.Tags.GetTagMulti(tagID);
 					// NVorbis drops the trailing base64 padding, which is put back before decoding.
-					var pictureBlock = tags.Count > 0 ? Convert.FromBase64String(tags[0].PadRight((tags[0].Length + 3) / 4 * 4, '=')) : null;
+					var pictureBlock = pictures.Count > 0 ? Convert.FromBase64String(pictures[0].PadRight((pictures[0].Length + 3) / 4 * 4, '=')) : null;
 					// The bounds check runs first so no GetRange below can run past the end of the
 					// block.
 					if (pictureBlock != null && IsPictureBlockComplete(pictureBlock))
 					{
 						int i = 0;
-						var t1 = pictureBlock.ToList().GetRange(i, 4).ToArray();
+						var fieldBytes = pictureBlock.ToList().GetRange(i, 4).ToArray();
 						// Picture block fields are big-endian, so bytes are reversed on
 						// little-endian hosts before BitConverter reads them.
-						if (BitConverter.IsLittleEndian) Array.Reverse(t1);
-						var type1 = BitConverter.ToUInt32(t1, 0);
+						if (BitConverter.IsLittleEndian) Array.Reverse(fieldBytes);
+						var pictureType = BitConverter.ToUInt32(fieldBytes, 0);
 						i += 4;
-						t1 = pictureBlock.ToList().GetRange(i, 4).ToArray();
-						if (BitConverter.IsLittleEndian) Array.Reverse(t1);
-						var mimeLen = BitConverter.ToUInt32(t1, 0);
+						fieldBytes = pictureBlock.ToList().GetRange(i, 4).ToArray();
+						if (BitConverter.IsLittleEndian) Array.Reverse(fieldBytes);
+						var mimeLen = BitConverter.ToUInt32(fieldBytes, 0);
 						i += 4;
-						t1 = pictureBlock.ToList().GetRange(i, (int)mimeLen).ToArray(); //mime
-						var mime = Encoding.ASCII.GetString(t1);
+						fieldBytes = pictureBlock.ToList().GetRange(i, (int)mimeLen).ToArray(); //mime
+						var mime = Encoding.ASCII.GetString(fieldBytes);
 						i += (int)mimeLen;
-						t1 = pictureBlock.ToList().GetRange(i, 4).ToArray();
-						if (BitConverter.IsLittleEndian) Array.Reverse(t1);
-						var descLen = BitConverter.ToUInt32(t1, 0);
+						fieldBytes = pictureBlock.ToList().GetRange(i, 4).ToArray();
+						if (BitConverter.IsLittleEndian) Array.Reverse(fieldBytes);
+						var descLen = BitConverter.ToUInt32(fieldBytes, 0);
 						i += 4;
-						t1 = pictureBlock.ToList().GetRange(i, (int)descLen).ToArray(); //description
-						var desc = Encoding.ASCII.GetString(t1);
+						fieldBytes = pictureBlock.ToList().GetRange(i, (int)descLen).ToArray(); //description
+						var desc = Encoding.ASCII.GetString(fieldBytes);
 						i += (int)descLen;
-						t1 = pictureBlock.ToList().GetRange(i, 4).ToArray();
-						if (BitConverter.IsLittleEndian) Array.Reverse(t1);
-						var width = BitConverter.ToUInt32(t1, 0);
+						fieldBytes = pictureBlock.ToList().GetRange(i, 4).ToArray();
+						if (BitConverter.IsLittleEndian) Array.Reverse(fieldBytes);
+						var width = BitConverter.ToUInt32(fieldBytes, 0);
 						i += 4;
-						t1 = pictureBlock.ToList().GetRange(i, 4).ToArray();
-						if (BitConverter.IsLittleEndian) Array.Reverse(t1);
-						var height = BitConverter.ToUInt32(t1, 0);
+						fieldBytes = pictureBlock.ToList().GetRange(i, 4).ToArray();
+						if (BitConverter.IsLittleEndian) Array.Reverse(fieldBytes);
+						var height = BitConverter.ToUInt32(fieldBytes, 0);
 						i += 4;
-						t1 = pictureBlock.ToList().GetRange(i, 4).ToArray();
-						if (BitConverter.IsLittleEndian) Array.Reverse(t1);
-						var colorDepth = BitConverter.ToUInt32(t1, 0);
+						fieldBytes = pictureBlock.ToList().GetRange(i, 4).ToArray();
+						if (BitConverter.IsLittleEndian) Array.Reverse(fieldBytes);
+						var colorDepth = BitConverter.ToUInt32(fieldBytes, 0);
 						i += 4;
-						t1 = pictureBlock.ToList().GetRange(i, 4).ToArray();
-						if (BitConverter.IsLittleEndian) Array.Reverse(t1);
-						var colors = BitConverter.ToUInt32(t1, 0);
+						fieldBytes = pictureBlock.ToList().GetRange(i, 4).ToArray();
+						if (BitConverter.IsLittleEndian) Array.Reverse(fieldBytes);
+						var colors = BitConverter.ToUInt32(fieldBytes, 0);
 						i += 4;
-						t1 = pictureBlock.ToList().GetRange(i, 4).ToArray();
-						if (BitConverter.IsLittleEndian) Array.Reverse(t1);
-						var dataLen = BitConverter.ToUInt32(t1, 0);
+						fieldBytes = pictureBlock.ToList().GetRange(i, 4).ToArray();
+						if (BitConverter.IsLittleEndian) Array.Reverse(fieldBytes);
+						var dataLen = BitConverter.ToUInt32(fieldBytes, 0);
 						i += 4;
-						t1 = pictureBlock.ToList().GetRange(i, (int)dataLen).ToArray(); //data
-						var data = t1;
+						fieldBytes = pictureBlock.ToList().GetRange(i, (int)dataLen).ToArray(); //data
+						var data = fieldBytes;
 
 						// Tag key carries the picture type, for example type 3 gives "APIC_3".
-						tagID = "APIC_" + (byte)type1;
+						tagID = "APIC_" + (byte)pictureType;
 						UpdateTag(tagID, data);
 					}
 
@@ -114,9 +114,8 @@ namespace AudioStreamIce
 					// Holds a fifth of a second of interleaved samples, for example 2 channels at
 					// 44100 Hz gives 17640 floats.
 					float[] floatBuffer = new float[channels * samplerate / 5];
-					TimeSpan timeSpan = TimeSpan.Zero;
 					int samplesReadCount;
-					while ((samplesReadCount = vorbisReader.ReadSamples(floatBuffer, 0, floatBuffer.Length)) > 0 && decodingRunning == true)
+					while ((samplesReadCount = vorbisReader.ReadSamples(floatBuffer, 0, floatBuffer.Length)) > 0 && decodingRunning)
 					{
 						// Assignment, not comparison: sleeping stays true while the thread waits
 						// for the buffer to drain.
@@ -129,7 +128,6 @@ namespace AudioStreamIce
 
 						sleeping = false;
 
-						timeSpan = vorbisReader.TimePosition;
 						outputPCM.AddSamples(floatBuffer.Take(samplesReadCount).ToArray());
 						// The decoder counts as initialized once 4096 samples have been buffered.
 						if (outputPCM.AddedSamples >= 4096) decoderInitialized = true;
@@ -145,7 +143,7 @@ namespace AudioStreamIce
 					// An ArgumentException after a track ended with at least 4096 samples buffered
 					// counts as a track boundary and the loop reopens the reader; any other case
 					// is rethrown.
-					if (isAtEndOfStream == true && outputPCM.AddedSamples >= 4096) continue;
+					if (isAtEndOfStream && outputPCM.AddedSamples >= 4096) continue;
 					throw e;
 				}
 			}
