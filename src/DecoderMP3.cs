@@ -11,9 +11,6 @@ namespace AudioStreamIce
 {
     public class DecoderMP3 : DecoderBase
     {
-        // holder
-        private float[] uncompressedFloatArray;
-
         public DecoderMP3(DecoderStream inStream, LogLevel logLevel) : base(inStream, logLevel)
         { }
 
@@ -108,13 +105,13 @@ namespace AudioStreamIce
                     sleeping = false;
                     #endregion
 
-                    int _offset = mpegFile.ReadSamples(floatBuff, offset, floatBuff.Length);
-                    if (_offset == 0)
+                    int samplesRead = mpegFile.ReadSamples(floatBuff, offset, floatBuff.Length);
+                    if (samplesRead == 0)
                     {
                         break;
                     }
-                    float[] _output = new float[_offset];
-                    System.Array.Copy(floatBuff, _output, _offset);
+                    float[] _output = new float[samplesRead];
+                    System.Array.Copy(floatBuff, _output, samplesRead);
                     outputPCM.AddSamples(_output);
 
                     if (outputPCM.AddedSamples >= ushort.MaxValue * 4)

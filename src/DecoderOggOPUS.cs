@@ -15,7 +15,7 @@ namespace AudioStreamIce
 
             this.samplerate = decoder.SampleRate; this.bytes_per_sample = 2; this.channels = decoder.NumChannels;
 
-            this.outputPCM = new PCMBuffer(samplerate, bytes_per_sample * 8, channels, 3 * 5);
+            this.outputPCM = new PCMBuffer(samplerate, bytes_per_sample * 8, channels, 15);
             this.outputPCM.DiscardOnBufferOverflow = true;
 
             Concentus.Oggfile.OpusOggReadStream ogg_read_stream = new Concentus.Oggfile.OpusOggReadStream(decoder, compressedStream);
@@ -48,7 +48,7 @@ namespace AudioStreamIce
                 {
                     float[] floatBuff = new float[packet.Length];
                     for (int i = 0; i < packet.Length; i++)
-                        floatBuff[i] = (((float)packet[i]) / 32767.0f);
+                        floatBuff[i] = packet[i] / 32767.0f;
 
                     outputPCM.AddSamples(floatBuff);
 
@@ -74,9 +74,9 @@ namespace AudioStreamIce
 
             Log.LOG(LogLevel.INFO, logLevel, "DecoderOPUS", "OPUS next packet: {0}, Running: {1}, samples: {2}", ogg_read_stream.HasNextPacket, decodingRunning, outputPCM.AddedSamples);
 
-            string LastError = ogg_read_stream.LastError;
+            string lastError = ogg_read_stream.LastError;
             ogg_read_stream = null;
-            if (!string.IsNullOrWhiteSpace(LastError)) throw new System.Exception(LastError);
+            if (!string.IsNullOrWhiteSpace(lastError)) throw new System.Exception(lastError);
             if (decodingRunning && outputPCM.AddedSamples < 4096)
                 throw new System.Exception("Unrecognised format");
 
