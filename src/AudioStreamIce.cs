@@ -67,7 +67,7 @@ namespace AudioStreamIce
         readonly public Dictionary<string, System.Object> serverInfo = new Dictionary<string, object>();
         readonly public Dictionary<string, System.Object> serverDebugInfo = new Dictionary<string, object>();
         readonly object tagsLock = new object();
-        float bVolume;  // storage for volume prior to Pause
+        float volumeBeforePause;  // storage for volume prior to Pause
 
         // Events
         [Header("[Events]")]
@@ -214,10 +214,9 @@ namespace AudioStreamIce
                     var details = rsp.Value.Split(';');
                     for (int i = 0; i < details.Length; i++)
                     {
-                        var aux = details[i];
-                        var auxi = aux.Split('=');
-                        if (auxi.Length == 2)
-                            serverInfo[string.Format("{0}", auxi[0])] = auxi[1];
+                        var pair = details[i].Split('=');
+                        if (pair.Length == 2)
+                            serverInfo[pair[0]] = pair[1];
                     }
                     break;
                 case "server":    // Server
@@ -306,7 +305,7 @@ namespace AudioStreamIce
                 // are we done ?
                 if ((webRequest.downloadHandler as ByteStreamDownloadHandler).downloadedAudio < 1)
                 {
-                    string errorMsg = string.Format("!proceeding with no downloaded data");  // should NOT get here
+                    string errorMsg = "!proceeding with no downloaded data";  // should NOT get here
                     fsm.ChangeState(STATE.Stop, (int)STOP_REASON.ERROR, errorMsg);
                 } else
                     fsm.ChangeState(STATE.HaveDecoder);
@@ -485,7 +484,7 @@ namespace AudioStreamIce
             LOG(LogLevel.Verbose, "EnterPause from {0}", fromState);
             // Pausing only mutes the output; decoding and download keep running. The volume saved
             // here is restored in ExitPause.
-            bVolume = GetComponent<AudioSource>().volume;
+            volumeBeforePause = GetComponent<AudioSource>().volume;
             GetComponent<AudioSource>().volume = 0;
             OnPlaybackPaused.Invoke(gameObject.name, true);
         }
@@ -495,7 +494,7 @@ namespace AudioStreamIce
         void ExitPause(STATE toState)
         {
             LOG(LogLevel.Verbose, "ExitPause to {0}", toState);
-            GetComponent<AudioSource>().volume = bVolume;
+            GetComponent<AudioSource>().volume = volumeBeforePause;
             OnPlaybackPaused.Invoke(gameObject.name, false);
         }
         #endregion
@@ -717,7 +716,7 @@ namespace AudioStreamIce
 
         List<string> URLsFromM3UPlaylist(string _playlist)
         {
-            System.Collections.Generic.List<string> urls = new List<string>();
+            List<string> urls = new List<string>();
             using (StringReader reader = new StringReader(_playlist))
             {
                 string line;
@@ -758,7 +757,7 @@ namespace AudioStreamIce
 
         List<string> URLsFromPLSPlaylist(string _playlist)
         {
-            System.Collections.Generic.List<string> urls = new List<string>();
+            List<string> urls = new List<string>();
             using (StringReader reader = new StringReader(_playlist))
             {
                 string line = reader.ReadLine();
@@ -969,8 +968,8 @@ namespace AudioStreamIce
                         Texture2D texture = new Texture2D(2, 2);
                         if (texture.LoadImage(item.Value as byte[]))
                         {
-                            var imgT = SaveTextureToImage(texture);
-                            Platform.SetTrackImage(imgT);   // try to load image from cache - pictures are frequently the same
+                            var imagePath = SaveTextureToImage(texture);
+                            Platform.SetTrackImage(imagePath);   // try to load image from cache - pictures are frequently the same
                             if (OnTagChanged != null) OnTagChanged.Invoke(gameObject.name, item.Key, texture);
                         }
                         else
@@ -1011,8 +1010,8 @@ namespace AudioStreamIce
                             if (texture != null)
                             {
                                 // saved over the last one, as a later track can bring new artwork under the same file name
-                                var imgT = SaveTextureToImage(texture, true);
-                                Platform.SetTrackImage(imgT);
+                                var imagePath = SaveTextureToImage(texture, true);
+                                Platform.SetTrackImage(imagePath);
                             }
                         }
                         // Other tags
