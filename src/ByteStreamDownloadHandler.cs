@@ -83,7 +83,7 @@ namespace AudioStreamIce
         }
 
         /// <summary>
-        /// stream tag metaint parameter, 0, when not present
+        /// stream tag metaint parameter, -1 when not present
         /// </summary>
         private readonly int icy_metaint;
         /// <summary>
@@ -179,7 +179,7 @@ namespace AudioStreamIce
 
                             audiodata_remainingBytes = icy_metaint;
                             icy_state = ICY_STATE.AUDIO;
-                            // purposefully letting it skip to the end of the foreach so that we trigger a new round anyway at the next check
+                            // purposefully letting it skip to the end of the loop body so that we trigger a new round anyway at the next check
                         }
                         else
                         {

@@ -72,13 +72,13 @@ namespace AudioStreamIce
             var states = new List<State<T>>();
             foreach (T id in Enum.GetValues(typeof(T)))
                 states.Add(new State<T>(id,
-                    Action<State<T>.EnterMethod>("Enter" + id),
-                    Action<State<T>.ExitMethod>("Exit" + id),
-                    Action<State<T>.UpdateMethod>("Update" + id)));
+                    Bind<State<T>.EnterMethod>("Enter" + id),
+                    Bind<State<T>.ExitMethod>("Exit" + id),
+                    Bind<State<T>.UpdateMethod>("Update" + id)));
             return states.ToArray();
         }
 
-        private D Action<D>(string name) where D : Delegate
+        private D Bind<D>(string name) where D : Delegate
         {
             var method = target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             return method == null ? null : (D)Delegate.CreateDelegate(typeof(D), target, method);
